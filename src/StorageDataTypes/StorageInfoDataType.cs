@@ -2,7 +2,6 @@ using Sellerix.ByteParser;
 using Sellerix.ByteParser.Base;
 using Sellerix.ByteParser.DataTypes;
 using Sellerix.ByteParser.DataTypes.Simple;
-using Sellerix.ByteParser.Writers;
 using Sellerix.Storage.DAL.Models;
 using System;
 using System.IO;
