@@ -64,9 +64,9 @@ namespace Sellerix.Storage.Logic
                 throw new Exception("Unexpected behaviour, storage version must be set or resolved");
             }
 
-            (long key, int version) caheVersionKey = (key.Key, version);
+            (long key, int version) cacheVersionKey = (key.Key, version);
 
-            if (_versionCache.TryGetValue(caheVersionKey, out int maxVersion))
+            if (_versionCache.TryGetValue(cacheVersionKey, out int maxVersion))
             {
                 return maxVersion;
             }
@@ -86,7 +86,7 @@ namespace Sellerix.Storage.Logic
                 .GetStoragePairMaxVersion(key.Key, branchStorageVersions);
 
             _versionCache.AddOrUpdate(
-                caheVersionKey,
+                cacheVersionKey,
                 maxVersion,
                 (s, i) => maxVersion);
 
