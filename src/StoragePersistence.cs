@@ -185,20 +185,16 @@ namespace Sellerix.Storage.Logic
             {
                 dict = new Dictionary<long, byte[]>(keyIds.Count);
 
-                const int bulkSize = 1000;
-
-                // The step matches BulkSize, so 1500 ids give two queries.
-                for (var i = 0; i < keyIds.Count; i += bulkSize)
+                // 1500 ids give two queries.
+                for (var i = 0; i < keyIds.Count; i += BulkSize)
                 {
 
                     var items = keyIds
                         .Skip(i)
-                        .Take(bulkSize)
+                        .Take(BulkSize)
                         .ToList();
 
-                    Dictionary<long, byte[]> dict1 = GetKeysWithValuesByMaxVersion(items, maxDictionaryVersion);
-
-                    foreach (KeyValuePair<long, byte[]> kvp in dict1)
+                    foreach (KeyValuePair<long, byte[]> kvp in GetKeysWithValuesByMaxVersion(items, maxDictionaryVersion))
                     {
                         dict[kvp.Key] = kvp.Value;
                     }
