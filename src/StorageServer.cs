@@ -53,11 +53,9 @@ namespace Sellerix.Storage.Logic
             stopWatch.Start();
             Log.Info($"Init - storage pre-load: query start");
 
-            List<int> branchIds;
-
             using IStorageReadOnlyRepositoryLibrary repo = CreateStorageRepositoryLibrary();
             // Branch ids are collected first so the version query can filter by them.
-            branchIds = repo
+            List<int> branchIds = repo
                 .Get<IBranchRepository>()
                 .Query(isMerged: true)
                 .Select(x => x.Id)
