@@ -101,5 +101,5 @@ JOIN (
         public long Key { get; set; }
 
         public byte[] Value { get; set; } = null!;
-    };
+    }
 }
